@@ -42,6 +42,27 @@ namespace BusinessIntelligenceCollection.Collection
         Set = 23,
         DebugLog = 24,
     };
+
+    /// <summary>
+    /// No member is named by the library; a caller passes its own numbers.
+    /// </summary>
+    public enum BI_SUBJECTS
+    {
+        Unknown = 0,
+    };
+
+    /// <summary>
+    /// No member is named by the library; a caller passes its own numbers.
+    /// </summary>
+    public enum BI_PAGES
+    {
+        Unknown = 0,
+    };
+
+    public enum DEFAULT_APPID
+    {
+        General = 0,
+    };
 };
 
 /// <summary>
