@@ -72,8 +72,7 @@ namespace BusinessIntelligenceCollection.Collection
 
         private void TimerExpireHandler(object state)
         {
-            // Passes the current file name as the event text, so it is written as an encrypted
-            // event into a new file rather than renamed.
+            // Passes the current file name with no target file, so it is renamed to .abi.
             WriteDown(_fileName);
             // Starts a new time-stamped file and timer after each expiry.
             InitTimer();
@@ -92,7 +91,8 @@ namespace BusinessIntelligenceCollection.Collection
 
         private async Task<BIErrorCode> EnqueueImmediatelyHit(string param, string fileName)
         {
-            return await RunDispatchingTask(DispatchIOImmediateHitWin32Async(param));
+            // With no target file the text is the name of a finished .rcd file, which is renamed.
+            return await RunDispatchingTask(fileName == null ? DispatchIOImmediateHitAsync(param) : DispatchIOImmediateHitWin32Async(param));
         }
 
         protected Task<BIErrorCode> CustomerConfiguration()
@@ -138,13 +138,12 @@ namespace BusinessIntelligenceCollection.Collection
             {
                 lock (_dispatchingTasks)
                 {
-                    // _result holds the last finished task's code and is shared, so with
-                    // concurrent calls the value returned may come from another task.
+                    // _result holds the last finished task's code; each call returns its own ret.
                     _result = ret;
                     _dispatchingTasks.Remove(newDispatchingTask);
                 }
             }
-            return _result;
+            return ret;
         }
 
         private async Task<BIErrorCode> DispatchIOImmediateHitWithFileAsync(string param, string fileName)
@@ -287,7 +286,7 @@ namespace BusinessIntelligenceCollection.Collection
                     {
                         this._changeFileNameTimer.Dispose();
                         this._changeFileNameTimer = null;
-                        // Fire-and-forget flush of the current file name; Close returns before it
+                        // Fire-and-forget rename of the current file to .abi; Close returns before it
                         // finishes.
                         Task.Run(async () =>
                         {
