@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Security.Cryptography;
 using BusinessIntelligenceCollection.ProxyImpl;
@@ -12,7 +13,7 @@ namespace BusinessIntelligenceCollection.Collection
     {
         private object _closeRecorderLock = new object();
         private readonly IList<Task> _dispatchingTasks;
-        private TaskSchedulerTimer _changeFileNameTimer;
+        private Timer _changeFileNameTimer;
         private DateTime _startTime;
         private string _fileName;
         private string _lastCloseFileName;
@@ -66,7 +67,7 @@ namespace BusinessIntelligenceCollection.Collection
                 }
                 // Runs even when the write above fails, so the five-minute roll-over cycle keeps
                 // going; any previous timer is disposed first.
-                _changeFileNameTimer = new TaskSchedulerTimer(TimerExpireHandler, null, 5 * 60 * 1000, 0);
+                _changeFileNameTimer = new Timer(TimerExpireHandler, null, 5 * 60 * 1000, 0);
             }
         }
 
