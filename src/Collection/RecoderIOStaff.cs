@@ -48,10 +48,10 @@ namespace BusinessIntelligenceCollection.Collection
                 using (var file = new FileStream(_location + _fileName, FileMode.Append))
                 {
                     file.Seek(0, SeekOrigin.End);
-                    string appName = HitDataContract.Builder(IUserConfiguration.Context.ConfigurationInfo);
-                    appName += " \r\n";
-                    byte[] appNameBytes = Encoding.UTF8.GetBytes(appName);
-                    await file.WriteAsync(appNameBytes, 0, appNameBytes.Length);
+                    string plainConfig = HitDataContract.Builder(IUserConfiguration.Context.ConfigurationInfo);
+                    plainConfig += " \r\n";
+                    byte[] plainConfigBytes = Encoding.UTF8.GetBytes(plainConfig);
+                    await file.WriteAsync(plainConfigBytes, 0, plainConfigBytes.Length);
                 }
             }
             catch (Exception)
@@ -237,8 +237,8 @@ namespace BusinessIntelligenceCollection.Collection
                         var aes = new AesDesktopEncryptDecrypt(IUserConfiguration.Context.DeviceID);
 
                         file.Seek(0, SeekOrigin.End);
-                        string par = HitDataContract.Builder(IUserConfiguration.Context.ConfigurationInfo);
-                        string paramEncrypt = await aes.Encrypt(par);
+                        string plainConfig = HitDataContract.Builder(IUserConfiguration.Context.ConfigurationInfo);
+                        string paramEncrypt = await aes.Encrypt(plainConfig);
                         // The configuration header is encrypted and written ahead of the event in
                         // every file, so each file can be read on its own.
                         file.Write(Encoding.UTF8.GetBytes(paramEncrypt), 0, Encoding.UTF8.GetBytes(paramEncrypt).Length);
@@ -304,10 +304,9 @@ namespace BusinessIntelligenceCollection.Collection
         public Task<BIErrorCode> BISendEvent(BI_SUBJECTS subject, string catalog, BI_BEHAVIOR action, BI_PAGES page, uint count = 1)
         {
             // Uses an empty label and the default application id.
-            string label = "";
             return BISendEventExt(subject, catalog, action, page,
                                     string.Format("{0:D}", DEFAULT_APPID.MyBRIVERIA),
-                                    label, count);
+                                    "", count);
         }
 
         public Task<BIErrorCode> BISendEventExt2(BI_SUBJECTS subject, string catalog, BI_BEHAVIOR action, BI_PAGES page, string appId, uint count = 1)
